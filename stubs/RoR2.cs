@@ -398,10 +398,10 @@ namespace RoR2.ContentManagement
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
 
+    // No loading screen shows the progress here.
     public class ContentLoadArgs
     {
-        public float progress { get; private set; }
-        public void ReportProgress(float progress) { this.progress = progress; }
+        public void ReportProgress(float progress) { }
     }
 
     public class LoadStaticContentAsyncArgs : ContentLoadArgs { }

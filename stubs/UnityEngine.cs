@@ -183,12 +183,11 @@ namespace UnityEngine
 
     public class Texture : Object { }
 
+    // Nothing renders here, so its pixels are not kept.
     public class Texture2D : Texture
     {
-        readonly Color[] pixels;
-        readonly int width;
-        public Texture2D(int width, int height) { this.width = width; pixels = new Color[width * height]; }
-        public void SetPixel(int x, int y, Color color) { pixels[y * width + x] = color; }
+        public Texture2D(int width, int height) { }
+        public void SetPixel(int x, int y, Color color) { }
         public void Apply() { }
     }
 
