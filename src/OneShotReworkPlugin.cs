@@ -277,8 +277,8 @@ namespace OneShotRework
                         helpText = "Trigger a ready one-shot protection's invincibility.",
                         action = ShieldCommand,
                     };
-                if (con && con.concommandCatalog != null && !con.concommandCatalog.ContainsKey(Cmd))
-                    con.concommandCatalog[Cmd] = new RoR2.Console.ConCommand
+                if (con && con.concommandCatalog != null && !con.concommandCatalog.ContainsKey(EmpowerCmd))
+                    con.concommandCatalog[EmpowerCmd] = new RoR2.Console.ConCommand
                     {
                         flags = ConVarFlags.ExecuteOnServer,
                         helpText = "Spend a ready one-shot protection on a damage boost.",
@@ -330,7 +330,7 @@ namespace OneShotRework
         }
 
         // runs the console command over the network so a client's key press empowers the client's own body
-        internal static void RequestEmpower(CharacterBody body) => Send(body, Cmd);
+        internal static void RequestEmpower(CharacterBody body) => Send(body, EmpowerCmd);
         internal static void RequestShield(CharacterBody body) => Send(body, ShieldCmd);
 
         static void Send(CharacterBody body, string cmd)
@@ -352,7 +352,7 @@ namespace OneShotRework
         // ---- buffs ----
 
         internal static BuffDef ReadyBuff, ActiveBuff, CooldownBuff, EmpowerBuff;
-        internal const string Cmd = "osp_empower";
+        internal const string EmpowerCmd = "osp_empower";
         internal const string ShieldCmd = "osp_shield";
         internal static string ImplosionSound;
 
