@@ -48,7 +48,7 @@ internal static class AkStop {
                 for (int i = 1; i < ps.Length; i++) {
                     // Extra parameters get defaults: 0 for int, a zeroed value for other value
                     // types, null for reference types.
-                    args[i] = ps[i].ParameterType == typeof(int) ? (object)0
+                    args[i] = ps[i].ParameterType == typeof(int) ? 0
                         : (ps[i].ParameterType.IsValueType ? Activator.CreateInstance(ps[i].ParameterType) : null);
                 }
                 stopAny.Invoke(null, args);

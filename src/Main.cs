@@ -158,8 +158,8 @@ namespace OneShotRework
         }
         static void SetCount(CharacterBody body, BuffDef buff, int count)
         {
-            // Buffs without a registered index (-1) are skipped.
-            if (!buff || (int)buff.buffIndex == -1) return;
+            // Buffs without a registered index (BuffIndex.None) are skipped.
+            if (!buff || buff.buffIndex == BuffIndex.None) return;
             int have = body.GetBuffCount(buff);
             // Steps one stack at a time toward the target; an equal count touches nothing.
             for (; have < count; have++) body.AddBuff(buff);
@@ -242,7 +242,7 @@ namespace OneShotRework
             try { if (beamEnterId != 0) AkStop.Stop(beamEnterId); } catch { }
             beamEnterId = 0;
             // Falls back to this object if the emitter is already gone.
-            try { if (!string.IsNullOrEmpty(beamStop)) RoR2.Util.PlaySound(beamStop, (bool)emitter ? emitter : gameObject); } catch { }
+            try { if (!string.IsNullOrEmpty(beamStop)) RoR2.Util.PlaySound(beamStop, emitter ? emitter : gameObject); } catch { }
             beamStop = null;
         }
 
@@ -255,11 +255,11 @@ namespace OneShotRework
         bool Active()
         {
             BuffDef d = OneShotReworkPlugin.ActiveBuff;
-            return body && d && (int)d.buffIndex != -1 && body.HasBuff(d);
+            return body && d && d.buffIndex != BuffIndex.None && body.HasBuff(d);
         }
         static bool Has(CharacterBody b, BuffDef d)
         {
-            return b && d && (int)d.buffIndex != -1 && b.HasBuff(d);
+            return b && d && d.buffIndex != BuffIndex.None && b.HasBuff(d);
         }
 
         void Update()
