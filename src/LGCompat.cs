@@ -33,9 +33,8 @@ namespace OneShotRework
             try { Language.onCurrentLanguageChanged += Apply; } catch { }
             h.Patch(AccessTools.Method(typeof(Language), "GetLocalizedStringByToken", new[] { typeof(string) }),
                 prefix: new HarmonyMethod(typeof(LGCompat), nameof(TokenPrefix)));
-            var upd = AccessTools.Method(typeof(BuffIcon), "UpdateIcon");
-            var post = new HarmonyMethod(typeof(LGCompat), nameof(IconPostfix));
-            h.Patch(upd, postfix: post);
+            h.Patch(AccessTools.Method(typeof(BuffIcon), "UpdateIcon"),
+                postfix: new HarmonyMethod(typeof(LGCompat), nameof(IconPostfix)));
         }
 
         internal static string KeyName(KeyboardShortcut k)

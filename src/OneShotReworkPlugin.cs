@@ -170,8 +170,7 @@ namespace OneShotRework
             // The provider hands the four buff definitions to the game's content loading so they
             // receive buff indices.
             ContentManager.collectContentPackProviders += add => add(new Provider());
-            var implHandle = Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Nullifier/NullifierDeathBombExplosion.prefab");
-            implHandle.Completed += h =>
+            Addressables.LoadAssetAsync<GameObject>("RoR2/Base/Nullifier/NullifierDeathBombExplosion.prefab").Completed += h =>
             {
                 try
                 {
@@ -363,16 +362,14 @@ namespace OneShotRework
             EmpowerBuff = MakeBuff("bdOSPEmpower", new Color(1f, 0.35f, 0.75f), false, false);
             CooldownBuff = MakeBuff("bdOSPCooldown", new Color(0.86f, 0.8f, 0.94f), true, true);
 
-            var immuneH = Addressables.LoadAssetAsync<BuffDef>("RoR2/Base/Common/bdImmune.asset");
-            immuneH.Completed += h =>
+            Addressables.LoadAssetAsync<BuffDef>("RoR2/Base/Common/bdImmune.asset").Completed += h =>
             {
                 if (!h.Result) { Log.LogWarning("bdImmune not found"); return; }
                 ReadyBuff.iconSprite = h.Result.iconSprite;
                 ActiveBuff.iconSprite = h.Result.iconSprite;
                 EmpowerBuff.iconSprite = h.Result.iconSprite;
             };
-            var curseH = Addressables.LoadAssetAsync<BuffDef>("RoR2/Base/EclipseRun/bdPermanentCurse.asset");
-            curseH.Completed += h =>
+            Addressables.LoadAssetAsync<BuffDef>("RoR2/Base/EclipseRun/bdPermanentCurse.asset").Completed += h =>
             {
                 if (!h.Result) { Log.LogWarning("bdPermanentCurse not found"); return; }
                 CooldownBuff.iconSprite = h.Result.iconSprite;
