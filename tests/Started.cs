@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using Example;
+using OneShotRework;
 using RoR2;
 using RoR2.ContentManagement;
 using Xunit;
@@ -24,7 +25,7 @@ namespace Tests
         static Started()
         {
             string folder = Path.Combine(Path.GetTempPath(), "osp-tests-" + Guid.NewGuid().ToString("N"));
-            ConfigPath = Path.Combine(folder, "BepInEx", "config", "custom.OneShotRework.cfg");
+            ConfigPath = Path.Combine(folder, "BepInEx", "config", OneShotReworkPlugin.GUID + ".cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
             File.WriteAllText(ConfigPath, "[Timing]\nCooldownTime = 12\n");
             Directory.SetCurrentDirectory(folder);
@@ -50,7 +51,7 @@ namespace Tests
         /// <summary>Sets a setting as a user would; it is put back on Dispose.</summary>
         protected static IDisposable Set(string section, string key, string value)
         {
-            var entry = Chainloader.PluginInfos["custom.OneShotRework"].Instance.Config[section, key];
+            var entry = Chainloader.PluginInfos[OneShotReworkPlugin.GUID].Instance.Config[section, key];
             string old = entry.ValueText;
             entry.ValueText = value;
             return new Undo(() => entry.ValueText = old);
